@@ -67,6 +67,7 @@ namespace UpdFW_MTK
         int nova_ispflash = -1;
         int nova_flash_model = -1;
         string mtk_fw = "";
+        string mtk_model = "";
         string via_fw = "";
         private IntPtr VIA_handle = IntPtr.Zero;
         private IntPtr MTK_handle = IntPtr.Zero;
@@ -417,6 +418,7 @@ namespace UpdFW_MTK
                             nova_ispflash = Convert.ToInt32(UpdateProfile[i].handle);
                             nova_flash_model = Convert.ToInt32(UpdateProfile[i].type);
                             mtk_fw = UpdateProfile[i].fw;
+                            mtk_model = AllMonitor[xx].Model_Name;
 
                             MTK_handle = AllMonitor[xx].m_handle.MTK;
                             _x = 1;
@@ -431,6 +433,7 @@ namespace UpdFW_MTK
                             nova_ispflash = Convert.ToInt32(UpdateProfile[i].handle);
                             nova_flash_model = Convert.ToInt32(UpdateProfile[i].type);
                             mtk_fw = UpdateProfile[i].fw;
+                            mtk_model = AllMonitor[xx].Model_Name;
 
                             MTK_handle = AllMonitor[xx].m_handle.MTK;
                             _x = 1;
@@ -622,14 +625,21 @@ namespace UpdFW_MTK
                 }
 
                 // A name shorter than 3 or longer than 20 characters counts as not yet read; the
-                // retry always calls the MTK query, even for a VIA handle.
+                // retry asks the same query as the first read.
                 if (j < 3 || j > 20)//not find monitor
                 {
 
                     Thread.Sleep(2000);
 
                     Array.Clear(tmpName, 0, 50);
-                    VIA_HUB.GetSocModel_MTK(Temp, tmpName);
+                    if (Temp.index == 3)  //MTK
+                    {
+                        VIA_HUB.GetSocModel_MTK(Temp, tmpName);
+                    }
+                    if (Temp.index == 0) //VIA
+                    {
+                        VIA_HUB.GetSocModel_VIA(Temp, tmpName);
+                    }
 
                 }
                 else
@@ -688,9 +698,8 @@ namespace UpdFW_MTK
                 if (via_mtk_flag == 1)
                 {
                     // These two models are flashed with a 0x300000 size, all other MTK models with
-                    // 0x200000; the model is read from the first monitor found, not from the
-                    // chosen target.
-                    if (AllMonitor[0].Model_Name == "MO34WQC" || AllMonitor[0].Model_Name == "MO34WQC2")
+                    // 0x200000; the model is that of the target chosen by Check_Match_MTK.
+                    if (mtk_model == "MO34WQC" || mtk_model == "MO34WQC2")
                     {
                         result = (uint)VIA_HUB.MTKFlash(MTK_handle, CurrentPath + mtk_fw, 0x300000);
                     }
@@ -804,9 +813,6 @@ namespace UpdFW_MTK
 
             }
 
-            // The clock shows minutes and zero-padded seconds, for example 2 : 05 after 125 ticks;
-            // minutes wrap to 0 after 59.
-            flash_time.Text = m.ToString() + " : " + string.Format("{0:00}", Convert.ToInt32(s));
             s++;
 
             if (s > 59)
@@ -818,6 +824,10 @@ namespace UpdFW_MTK
                     m = 0;
                 }
             }
+
+            // The clock shows minutes and zero-padded seconds, for example 2 : 05 after 125 ticks;
+            // minutes wrap to 0 after 59.
+            flash_time.Text = m.ToString() + " : " + string.Format("{0:00}", Convert.ToInt32(s));
         }
         #region YES_Click
         private void YES_Click(object sender, RoutedEventArgs e)
@@ -854,6 +864,9 @@ namespace UpdFW_MTK
             flash_time.Visibility = Visibility.Visible;
             warnning.Visibility = Visibility.Visible;
 
+
+            // The system and display stay awake while flashing; AfterWork clears the request.
+            SetThreadExecutionState(EXECUTION_STATE.ES_CONTINUOUS | EXECUTION_STATE.ES_SYSTEM_REQUIRED | EXECUTION_STATE.ES_DISPLAY_REQUIRED);
 
             // Work starts only after the timer and progress controls are set up, so the first tick
             // finds them visible.
