@@ -236,8 +236,9 @@ namespace UpdFW_MTK
                     else
                     {
                         #region Get Match
-                        // A match check runs only when one kind of hub is present; with both kinds
-                        // match_flag stays 0 and the update prompt is still shown.
+                        // The check of the hub kind present runs; with both kinds, both checks choose
+                        // the same first target, and its MTK handle, set only for a monitor on the MTK
+                        // path, picks the flashing path.
                         if (via_dev.Count == 0) //MTK
                         {
                             match_flag = Check_Match_MTK();
@@ -249,6 +250,12 @@ namespace UpdFW_MTK
                             match_flag = Check_Match_VIA();
                             via_mtk_flag = 0;
                             
+                        }
+                        else //VIA and MTK
+                        {
+                            match_flag = Check_Match_VIA();
+                            Check_Match_MTK();
+                            via_mtk_flag = (MTK_handle != IntPtr.Zero) ? 1 : 0;
                         }
                         #endregion
 
@@ -400,12 +407,11 @@ namespace UpdFW_MTK
                 
                 for (int i = 0; i < UpdateProfile.Count; i++)
                 {
-                    // fw_ver is parsed for every profile entry before the model is compared, so a
-                    // non-numeric fw_ver throws even for unrelated models; the constructor's catch
-                    // then shows the no-device screen.
-                    int cc = int.Parse(UpdateProfile[i].fw_ver);
                     if (UpdateProfile[i].model_name == AllMonitor[xx].Model_Name)
                     {
+                        // fw_ver is parsed only for an entry whose model matches, so a non-numeric
+                        // fw_ver elsewhere in the profile does not stop the check.
+                        int cc = int.Parse(UpdateProfile[i].fw_ver);
                         _confirm = 1;
                         
                         // The comparison is numeric, so a profile value of 105 is newer than a
@@ -469,9 +475,9 @@ namespace UpdFW_MTK
                 
                 for (int i = 0; i < UpdateProfile.Count; i++)
                 {
-                    int cc = int.Parse(UpdateProfile[i].fw_ver);
                     if (UpdateProfile[i].model_name == AllMonitor[xx].Model_Name)
                     {
+                        int cc = int.Parse(UpdateProfile[i].fw_ver);
                         _confirm = 1;
                         
                         if (cc > AllMonitor[xx].Fiemware_Ver)
@@ -722,6 +728,13 @@ namespace UpdFW_MTK
 
         private void AfterWork(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A flash call that throws ends the run as a failed update.
+            if (e.Error != null)
+            {
+                ISP_finish = 1;
+                result = 6;
+            }
+
             if (ISP_finish == 1)
             {
                 progress_flash.Visibility = Visibility.Hidden;
@@ -992,14 +1005,24 @@ namespace UpdFW_MTK
             }
             catch
             {
-                // Any load failure overwrites the profile with an empty body element, so the next
-                // start finds no models and reports the device as not compatible.
-                using (XmlWriter writer = XmlWriter.Create(CurrentPath + x))
+                // A missing profile is created with an empty body element, so the next start finds
+                // no models and reports the device as not compatible; an existing profile that fails
+                // to load is kept, and a folder that can't be written leaves the profile missing.
+                if (!File.Exists(CurrentPath + x))
                 {
-                    writer.WriteStartElement("body");
-                    writer.WriteEndElement();
+                    try
+                    {
+                        using (XmlWriter writer = XmlWriter.Create(CurrentPath + x))
+                        {
+                            writer.WriteStartElement("body");
+                            writer.WriteEndElement();
 
-                    writer.Flush();
+                            writer.Flush();
+                        }
+                    }
+                    catch
+                    {
+                    }
                 }
             }
         }
