@@ -51,7 +51,7 @@ namespace UpdFW_MTK
         private uint result;
         private int ISP_finish = 0;
         private int sec = 0;
-        private int h, m, s;
+        private int m, s;
         private List<IntPtr> via_dev = new List<IntPtr>(); //USB Handle 
         private List<IntPtr> mtk_dev = new List<IntPtr>(); //USB Handle 
 
@@ -72,8 +72,6 @@ namespace UpdFW_MTK
         private IntPtr VIA_handle = IntPtr.Zero;
         private IntPtr MTK_handle = IntPtr.Zero;
 
-        string arg0 = "";
-        int iResult;
         bool bResult;
         #endregion
         #region struct
@@ -143,11 +141,9 @@ namespace UpdFW_MTK
             // code is stored but not checked.
             bResult = LaunchAndWait(CurrentPath + "VLIV07.exe", "/SP /VERYSILENT", ref launchResult);
 
-            int code = 0;
-
             try
             {
-                code = VIA_HUB.VIA_find_Device();
+                VIA_HUB.VIA_find_Device();
             }
             catch
             {
@@ -184,7 +180,6 @@ namespace UpdFW_MTK
                         tmp_dev.MTK = IntPtr.Zero;
 
                         Monitor_Devie dev = new Monitor_Devie();
-                        dev.m_handle = new Monitor_Handle();
                         dev.m_handle = tmp_dev;
                         dev.Model_Name = GetModel(tmp_dev, ref dev);
 
@@ -199,7 +194,6 @@ namespace UpdFW_MTK
                         tmp_dev.MTK = mtk_dev[i];
                         tmp_dev.VIA = IntPtr.Zero;
                         Monitor_Devie dev = new Monitor_Devie();
-                        dev.m_handle = new Monitor_Handle();
                         dev.m_handle = tmp_dev;
                         dev.Model_Name = GetModel(tmp_dev, ref dev);
                         AllMonitor.Add(dev);
@@ -209,8 +203,7 @@ namespace UpdFW_MTK
 
                     // ii is the total number of handles found across both hubs; zero leads to the
                     // no-monitor screen.
-                    int ii = 0;
-                    ii = via_dev.Count + mtk_dev.Count;
+                    int ii = via_dev.Count + mtk_dev.Count;
                     
                     
                     if (ii <= 0)
@@ -396,15 +389,11 @@ namespace UpdFW_MTK
             // Returns 1 and records the flash target for the first monitor whose model is in the
             // profile with a higher fw_ver, 2 when no model matches at all, 3 when models match
             // but none is older.
-            int _x = 0;
             int _confirm = 0;
             int _confirm1 = 0;
 
             for (int xx = 0; xx < AllMonitor.Count; xx++)
             {
-                int mon = AllMonitor[xx].Fiemware_Ver;
-                string st = mon.ToString();
-                
                 for (int i = 0; i < UpdateProfile.Count; i++)
                 {
                     if (UpdateProfile[i].model_name == AllMonitor[xx].Model_Name)
@@ -427,8 +416,7 @@ namespace UpdFW_MTK
                             mtk_model = AllMonitor[xx].Model_Name;
 
                             MTK_handle = AllMonitor[xx].m_handle.MTK;
-                            _x = 1;
-                            return _x;
+                            return 1;
                         }
 
                         // If this marker file exists, a matching model is flashed even when its
@@ -442,8 +430,7 @@ namespace UpdFW_MTK
                             mtk_model = AllMonitor[xx].Model_Name;
 
                             MTK_handle = AllMonitor[xx].m_handle.MTK;
-                            _x = 1;
-                            return _x;
+                            return 1;
                         }
                     }
                 }
@@ -457,7 +444,7 @@ namespace UpdFW_MTK
             {
                 return 3;
             }
-            return _x;
+            return 0;
         }
 
         //Check VIA update FW
@@ -465,14 +452,10 @@ namespace UpdFW_MTK
         {
             // Same rules as Check_Match_MTK, but records the VIA handle and firmware file for the
             // VIA flashing path.
-            int _x = 0;
             int _confirm = 0;
             int _confirm1 = 0;
             for (int xx = 0; xx < AllMonitor.Count; xx++)
             {
-                int mon = AllMonitor[xx].Fiemware_Ver;
-                string st = mon.ToString();
-                
                 for (int i = 0; i < UpdateProfile.Count; i++)
                 {
                     if (UpdateProfile[i].model_name == AllMonitor[xx].Model_Name)
@@ -488,8 +471,7 @@ namespace UpdFW_MTK
                             via_fw = UpdateProfile[i].fw;
 
                             VIA_handle = AllMonitor[xx].m_handle.VIA;
-                            _x = 1;
-                            return _x;
+                            return 1;
                         }
 
                         if (File.Exists("C:\\_taylorisp.cx"))
@@ -500,8 +482,7 @@ namespace UpdFW_MTK
                             via_fw = UpdateProfile[i].fw;
 
                             VIA_handle = AllMonitor[xx].m_handle.VIA;
-                            _x = 1;
-                            return _x;
+                            return 1;
                         }
                     }
                 }
@@ -516,7 +497,7 @@ namespace UpdFW_MTK
                 return 3;
             }
 
-            return _x;
+            return 0;
         }
 
         //Check usb device
@@ -532,7 +513,7 @@ namespace UpdFW_MTK
             // The native call returns an array terminated by a zero handle; every entry before the
             // first zero is kept, so an empty array yields an empty list and a missing terminator
             // would read past its end.
-            while (tmp_ptr[i] != (IntPtr)0) //Connect VIA Handle
+            while (tmp_ptr[i] != IntPtr.Zero) //Connect VIA Handle
             {
                 dev.Add(tmp_ptr[i]);
                 i++;
@@ -654,13 +635,12 @@ namespace UpdFW_MTK
                 }
             }
 
-            VIA_HUB.UI_Value iii = new VIA_HUB.UI_Value();
-            iii = VIA_HUB.AssignValues5051(Temp);
+            VIA_HUB.UI_Value ui_value = VIA_HUB.AssignValues5051(Temp);
 
             // The firmware version is written into the caller's struct through the ref parameter,
             // while the model name also comes back as the return value and is assigned again by
             // the caller.
-            a_mon.Fiemware_Ver = iii.CurrentFirmwareVer;
+            a_mon.Fiemware_Ver = ui_value.CurrentFirmwareVer;
 
             //assin model name
             byte[] finalName = new byte[50];
@@ -840,7 +820,7 @@ namespace UpdFW_MTK
 
             // The clock shows minutes and zero-padded seconds, for example 2 : 05 after 125 ticks;
             // minutes wrap to 0 after 59.
-            flash_time.Text = m.ToString() + " : " + string.Format("{0:00}", Convert.ToInt32(s));
+            flash_time.Text = m.ToString() + " : " + string.Format("{0:00}", s);
         }
         #region YES_Click
         private void YES_Click(object sender, RoutedEventArgs e)
@@ -848,7 +828,7 @@ namespace UpdFW_MTK
             var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
             // Removing the system menu style hides the close button so the window cannot be closed
             // while the chip is being flashed.
-            int session = SetWindowLong(hwnd, GWL_STYLE, GetWindowLong(hwnd, GWL_STYLE) & (~WS_SYSMENU));
+            SetWindowLong(hwnd, GWL_STYLE, GetWindowLong(hwnd, GWL_STYLE) & (~WS_SYSMENU));
 
             YES.Visibility = Visibility.Hidden;
             NO.Visibility = Visibility.Hidden;
@@ -866,7 +846,7 @@ namespace UpdFW_MTK
             ISP_finish = 0;
 
             sec = 0;
-            // A fresh timer is created for each run; h, m and s are not reset here, so the clock
+            // A fresh timer is created for each run; m and s are not reset here, so the clock
             // continues from any earlier value.
             timerISP = new DispatcherTimer();
             timerISP.Interval = TimeSpan.FromMilliseconds(1000);
@@ -990,16 +970,13 @@ namespace UpdFW_MTK
 
         public void LoadProfileXML()
         {
-            string x = Updtae_Name;
             try
             {
                 XmlDocument doc = new XmlDocument();
                 // Clearing the resolver stops external entities and DTDs from being fetched while
                 // loading the profile.
                 doc.XmlResolver = null;
-                // CurrentPath is an absolute path, so Path.Combine returns it unchanged and the
-                // working directory plays no part.
-                doc.Load(System.IO.Path.Combine(Environment.CurrentDirectory, CurrentPath + x));
+                doc.Load(CurrentPath + Updtae_Name);
                 XmlNode startNode = doc.DocumentElement;
                 DisplayNodes(startNode);
             }
@@ -1008,11 +985,11 @@ namespace UpdFW_MTK
                 // A missing profile is created with an empty body element, so the next start finds
                 // no models and reports the device as not compatible; an existing profile that fails
                 // to load is kept, and a folder that can't be written leaves the profile missing.
-                if (!File.Exists(CurrentPath + x))
+                if (!File.Exists(CurrentPath + Updtae_Name))
                 {
                     try
                     {
-                        using (XmlWriter writer = XmlWriter.Create(CurrentPath + x))
+                        using (XmlWriter writer = XmlWriter.Create(CurrentPath + Updtae_Name))
                         {
                             writer.WriteStartElement("body");
                             writer.WriteEndElement();
@@ -1042,7 +1019,7 @@ namespace UpdFW_MTK
                 // Each call opens, appends one line and closes the file; a failure is reported
                 // only through the false return value.
                 FileStream objFilestream = new FileStream(string.Format(@"{0}\{1}", CurrentPath, strFileName), FileMode.Append, FileAccess.Write);
-                StreamWriter objStreamWriter = new StreamWriter((Stream)objFilestream);
+                StreamWriter objStreamWriter = new StreamWriter(objFilestream);
                 objStreamWriter.WriteLine(strMessage);
                 objStreamWriter.Close();
                 objFilestream.Close();
