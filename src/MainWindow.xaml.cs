@@ -46,7 +46,7 @@ namespace UpdFW_MTK
         [DllImport("user32.dll")]
         private static extern int SetWindowLong(IntPtr hWnd, int nIndex, int dwNewLong);
         
-        public List<Monitor_Devie> AllMonitor = new List<Monitor_Devie>(); //Monitors                                                             
+        public List<Monitor_Device> AllMonitor = new List<Monitor_Device>(); //Monitors                                                             
 
         private uint result;
         private int ISP_finish = 0;
@@ -59,7 +59,7 @@ namespace UpdFW_MTK
         private int via_mtk_flag = 0;
         List<Update_Device> UpdateProfile = new List<Update_Device>(); //Update platform
 
-        string Updtae_Name = "Upd.xml";
+        string Profile_Name = "Upd.xml";
 
         private DispatcherTimer timerISP = new DispatcherTimer(); //ISP time   
 
@@ -79,18 +79,18 @@ namespace UpdFW_MTK
         {
             public string index;
             public string model_name;
-            public string handle;
+            public string id;
             public string type;
             public string fw;
             public string exe;
             public string fw_ver;
         }
 
-        public struct Monitor_Devie
+        public struct Monitor_Device
         {
             public Monitor_Handle m_handle;
             public string Model_Name;
-            public int Fiemware_Ver;
+            public int Firmware_Ver;
 
         }
         public struct Monitor_Handle
@@ -179,13 +179,13 @@ namespace UpdFW_MTK
                         tmp_dev.VIA = via_dev[i];
                         tmp_dev.MTK = IntPtr.Zero;
 
-                        Monitor_Devie dev = new Monitor_Devie();
+                        Monitor_Device dev = new Monitor_Device();
                         dev.m_handle = tmp_dev;
                         dev.Model_Name = GetModel(tmp_dev, ref dev);
 
                         AllMonitor.Add(dev);
-                #region MTK
                     }
+                    #region MTK
                     for (int i = 0; i < mtk_dev.Count; i++)
                     {
                         Monitor_Handle tmp_dev = new Monitor_Handle();
@@ -193,7 +193,7 @@ namespace UpdFW_MTK
                         tmp_dev.Realtek = -1;
                         tmp_dev.MTK = mtk_dev[i];
                         tmp_dev.VIA = IntPtr.Zero;
-                        Monitor_Devie dev = new Monitor_Devie();
+                        Monitor_Device dev = new Monitor_Device();
                         dev.m_handle = tmp_dev;
                         dev.Model_Name = GetModel(tmp_dev, ref dev);
                         AllMonitor.Add(dev);
@@ -201,12 +201,12 @@ namespace UpdFW_MTK
                     }
                     #endregion
 
-                    // ii is the total number of handles found across both hubs; zero leads to the
-                    // no-monitor screen.
-                    int ii = via_dev.Count + mtk_dev.Count;
+                    // dev_count is the total number of handles found across both hubs; zero leads to
+                    // the no-monitor screen.
+                    int dev_count = via_dev.Count + mtk_dev.Count;
                     
                     
-                    if (ii <= 0)
+                    if (dev_count <= 0)
                     {
                         #region No Monitor
 
@@ -297,7 +297,7 @@ namespace UpdFW_MTK
 
                         #endregion
                     }
-                        else if (ii <= 0)
+                        else if (dev_count <= 0)
                         {
                             #region Can't find device
                             NOT_BK.Visibility = Visibility.Visible;
@@ -316,9 +316,9 @@ namespace UpdFW_MTK
 
                             #endregion
                         }
-                        else if (ii >= 1)
+                        else if (dev_count >= 1)
                         {
-                            #region Updae ?
+                            #region Update ?
                             Update_Q.Text = "Update firmware ?";
 
                             warnning.Visibility = Visibility.Hidden;
@@ -389,8 +389,8 @@ namespace UpdFW_MTK
             // Returns 1 and records the flash target for the first monitor whose model is in the
             // profile with a higher fw_ver, 2 when no model matches at all, 3 when models match
             // but none is older.
-            int _confirm = 0;
-            int _confirm1 = 0;
+            int model_match = 0;
+            int update_found = 0;
 
             for (int xx = 0; xx < AllMonitor.Count; xx++)
             {
@@ -400,17 +400,17 @@ namespace UpdFW_MTK
                     {
                         // fw_ver is parsed only for an entry whose model matches, so a non-numeric
                         // fw_ver elsewhere in the profile does not stop the check.
-                        int cc = int.Parse(UpdateProfile[i].fw_ver);
-                        _confirm = 1;
+                        int profile_ver = int.Parse(UpdateProfile[i].fw_ver);
+                        model_match = 1;
                         
                         // The comparison is numeric, so a profile value of 105 is newer than a
                         // monitor reporting 104.
-                        if (cc > AllMonitor[xx].Fiemware_Ver)
+                        if (profile_ver > AllMonitor[xx].Firmware_Ver)
                         {
-                            _confirm1 = 1;
+                            update_found = 1;
                             // The profile's id and type strings become the flash parameters passed
                             // on to the flashing call.
-                            nova_ispflash = Convert.ToInt32(UpdateProfile[i].handle);
+                            nova_ispflash = Convert.ToInt32(UpdateProfile[i].id);
                             nova_flash_model = Convert.ToInt32(UpdateProfile[i].type);
                             mtk_fw = UpdateProfile[i].fw;
                             mtk_model = AllMonitor[xx].Model_Name;
@@ -423,8 +423,8 @@ namespace UpdFW_MTK
                         // version is not older.
                         if (File.Exists("C:\\_taylorisp.cx"))
                         {
-                            _confirm1 = 1;
-                            nova_ispflash = Convert.ToInt32(UpdateProfile[i].handle);
+                            update_found = 1;
+                            nova_ispflash = Convert.ToInt32(UpdateProfile[i].id);
                             nova_flash_model = Convert.ToInt32(UpdateProfile[i].type);
                             mtk_fw = UpdateProfile[i].fw;
                             mtk_model = AllMonitor[xx].Model_Name;
@@ -436,11 +436,11 @@ namespace UpdFW_MTK
                 }
             }
 
-            if (_confirm == 0)
+            if (model_match == 0)
             {
                 return 2;
             }
-            if(_confirm1 == 0)
+            if(update_found == 0)
             {
                 return 3;
             }
@@ -452,21 +452,21 @@ namespace UpdFW_MTK
         {
             // Same rules as Check_Match_MTK, but records the VIA handle and firmware file for the
             // VIA flashing path.
-            int _confirm = 0;
-            int _confirm1 = 0;
+            int model_match = 0;
+            int update_found = 0;
             for (int xx = 0; xx < AllMonitor.Count; xx++)
             {
                 for (int i = 0; i < UpdateProfile.Count; i++)
                 {
                     if (UpdateProfile[i].model_name == AllMonitor[xx].Model_Name)
                     {
-                        int cc = int.Parse(UpdateProfile[i].fw_ver);
-                        _confirm = 1;
+                        int profile_ver = int.Parse(UpdateProfile[i].fw_ver);
+                        model_match = 1;
                         
-                        if (cc > AllMonitor[xx].Fiemware_Ver)
+                        if (profile_ver > AllMonitor[xx].Firmware_Ver)
                         {
-                            _confirm1 = 1;
-                            nova_ispflash = Convert.ToInt32(UpdateProfile[i].handle);
+                            update_found = 1;
+                            nova_ispflash = Convert.ToInt32(UpdateProfile[i].id);
                             nova_flash_model = Convert.ToInt32(UpdateProfile[i].type);
                             via_fw = UpdateProfile[i].fw;
 
@@ -476,8 +476,8 @@ namespace UpdFW_MTK
 
                         if (File.Exists("C:\\_taylorisp.cx"))
                         {
-                            _confirm1 = 1;
-                            nova_ispflash = Convert.ToInt32(UpdateProfile[i].handle);
+                            update_found = 1;
+                            nova_ispflash = Convert.ToInt32(UpdateProfile[i].id);
                             nova_flash_model = Convert.ToInt32(UpdateProfile[i].type);
                             via_fw = UpdateProfile[i].fw;
 
@@ -488,11 +488,11 @@ namespace UpdFW_MTK
                 }
             }
 
-            if (_confirm == 0)
+            if (model_match == 0)
             {
                 return 2;
             }
-            if (_confirm1 == 0)
+            if (update_found == 0)
             {
                 return 3;
             }
@@ -564,7 +564,7 @@ namespace UpdFW_MTK
         }
 
         //Get Monitor Name
-        public string GetModel(Monitor_Handle hh, ref Monitor_Devie a_mon)
+        public string GetModel(Monitor_Handle hh, ref Monitor_Device a_mon)
         {
             byte[] tmpName = new byte[50];
             string temp_string = "";
@@ -640,9 +640,9 @@ namespace UpdFW_MTK
             // The firmware version is written into the caller's struct through the ref parameter,
             // while the model name also comes back as the return value and is assigned again by
             // the caller.
-            a_mon.Fiemware_Ver = ui_value.CurrentFirmwareVer;
+            a_mon.Firmware_Ver = ui_value.CurrentFirmwareVer;
 
-            //assin model name
+            //assign model name
             byte[] finalName = new byte[50];
             int k = 0;
             // The name is copied again up to the first non-printable byte, so any bytes after it
@@ -870,7 +870,7 @@ namespace UpdFW_MTK
         #endregion
         #region XML_READ
 
-        private void DisplayNodes_Sub(XmlNode node)
+        private void ReadProfileEntry(XmlNode node)
         {
             // One profile entry is built per child element; any empty field is stored as "-1".
             Update_Device profile = new Update_Device();
@@ -901,7 +901,7 @@ namespace UpdFW_MTK
                         {
                             sub_node.InnerText = "-1";
                         }
-                        profile.handle = sub_node.InnerText;
+                        profile.id = sub_node.InnerText;
                         break;
                     case "type":
                         if (sub_node.InnerText == null || sub_node.InnerText == "")
@@ -964,7 +964,7 @@ namespace UpdFW_MTK
             {
                 // Each direct child of the root is read as one profile entry, without checking its
                 // element name.
-                DisplayNodes_Sub(sub_node);
+                ReadProfileEntry(sub_node);
             }
         }
 
@@ -976,7 +976,7 @@ namespace UpdFW_MTK
                 // Clearing the resolver stops external entities and DTDs from being fetched while
                 // loading the profile.
                 doc.XmlResolver = null;
-                doc.Load(CurrentPath + Updtae_Name);
+                doc.Load(CurrentPath + Profile_Name);
                 XmlNode startNode = doc.DocumentElement;
                 DisplayNodes(startNode);
             }
@@ -985,11 +985,11 @@ namespace UpdFW_MTK
                 // A missing profile is created with an empty body element, so the next start finds
                 // no models and reports the device as not compatible; an existing profile that fails
                 // to load is kept, and a folder that can't be written leaves the profile missing.
-                if (!File.Exists(CurrentPath + Updtae_Name))
+                if (!File.Exists(CurrentPath + Profile_Name))
                 {
                     try
                     {
-                        using (XmlWriter writer = XmlWriter.Create(CurrentPath + Updtae_Name))
+                        using (XmlWriter writer = XmlWriter.Create(CurrentPath + Profile_Name))
                         {
                             writer.WriteStartElement("body");
                             writer.WriteEndElement();
